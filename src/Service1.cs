@@ -100,9 +100,11 @@ namespace AlveRa
             }
             catch (Exception e)
             {
-                // The exception is only logged, so the service keeps running even if the launch
-                // failed.
+                // The exception is logged and the process that never started is dropped, so the
+                // service stops at once, as it does when no process was built.
                 WriteToFile($"Running error ={e.Message}", LogStatus.Information);
+                _cmProcess = null;
+                Stop();
             }
         }
 

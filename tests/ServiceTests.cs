@@ -124,6 +124,15 @@ namespace AlveRa.Tests
                 install.ExpectLog("Running AlveRa", "Running Stopped Running", "AlveRa alreaady stopped");
             }
         }
+
+        [Fact]
+        public void FailedLaunchStopsService()
+        {
+            using (var install = new Install(withManager: false))
+            {
+                install.ExpectLog("Running error =", "Can't stop process AlveRa is null");
+            }
+        }
     }
 
     public class WriteToFileTests
