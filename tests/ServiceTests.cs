@@ -76,8 +76,6 @@ namespace AlveRa.Tests
             return int.Parse(File.ReadAllText(ManagerPidFile));
         }
 
-        public bool ManagerAlive() => Alive(ManagerPid());
-
         public void KillManager() => Run("kill", "-KILL " + ManagerPid());
 
         /// <summary>Sends SIGTERM to the host, as the README stops the service, and waits for it to end.</summary>
@@ -92,7 +90,7 @@ namespace AlveRa.Tests
         public void Dispose()
         {
             Stop();
-            if (File.Exists(ManagerPidFile) && ManagerAlive()) KillManager();
+            if (File.Exists(ManagerPidFile) && Alive(ManagerPid())) KillManager();
             Directory.Delete(_dir, true);
         }
     }
@@ -106,7 +104,7 @@ namespace AlveRa.Tests
             {
                 install.ExpectLog("AlveRa exist, path=", "Running AlveRa");
                 int manager = install.ManagerPid();
-                Assert.True(install.ManagerAlive());
+                Assert.True(Install.Alive(manager));
 
                 install.Stop();
                 install.ExpectLog("Running AlveRa", "AlveRa stopped");
