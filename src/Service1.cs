@@ -84,7 +84,7 @@ namespace AlveRa
                         {
                             WriteToFile($"Running Stopped Running", LogStatus.Information);
                             // Calling Stop here runs OnStop, which then finds the process already
-                            // exited and only logs.
+                            // exited, logs and releases it.
                             Stop();
                         };
                         _cmProcess.Start();
@@ -115,9 +115,11 @@ namespace AlveRa
         protected override void OnStop()
         {   
             if(_cmProcess != null){
-                // Kill is only called while the process is still running.
+                // Kill is only called while the process is still running, and the Exited handler is
+                // detached first, so this kill does not call Stop once more.
                 if (!_cmProcess.HasExited)
                 {
+                    _cmProcess.EnableRaisingEvents = false;
                     _cmProcess.Kill();
                     _cmProcess.Dispose();
                     WriteToFile($"AlveRa stopped", LogStatus.Information);
@@ -125,6 +127,7 @@ namespace AlveRa
                 else
                 {
                     WriteToFile($"AlveRa alreaady stopped", LogStatus.Information);
+                    _cmProcess.Dispose();
                 }
             }
             else
@@ -190,7 +193,7 @@ namespace AlveRa
             System.Security.AccessControl.DirectorySecurity ds = Directory.GetAccessControl(path);
 
             // Define the rule for granting permissions
-            string username = "NT AUTHORITY\\LocalSystem"; // The account to grant permissions to
+            System.Security.Principal.SecurityIdentifier username = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null); // The account to grant permissions to
             System.Security.AccessControl.FileSystemRights rights = System.Security.AccessControl.FileSystemRights.FullControl; // The rights to grant
             System.Security.AccessControl.AccessControlType type = System.Security.AccessControl.AccessControlType.Allow; // Allow the rights
 
