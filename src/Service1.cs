@@ -193,12 +193,12 @@ namespace AlveRa
             System.Security.AccessControl.DirectorySecurity ds = Directory.GetAccessControl(path);
 
             // Define the rule for granting permissions
-            System.Security.Principal.SecurityIdentifier username = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null); // The account to grant permissions to
+            System.Security.Principal.SecurityIdentifier account = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null); // The account to grant permissions to
             System.Security.AccessControl.FileSystemRights rights = System.Security.AccessControl.FileSystemRights.FullControl; // The rights to grant
             System.Security.AccessControl.AccessControlType type = System.Security.AccessControl.AccessControlType.Allow; // Allow the rights
 
             // Add the rule to the security settings
-            System.Security.AccessControl.FileSystemAccessRule rule = new System.Security.AccessControl.FileSystemAccessRule(username, rights, type);
+            System.Security.AccessControl.FileSystemAccessRule rule = new System.Security.AccessControl.FileSystemAccessRule(account, rights, type);
             // AddAccessRule adds to the existing rules instead of replacing them, and nothing
             // changes on disk until SetAccessControl is called.
             ds.AddAccessRule(rule);
