@@ -1,7 +1,5 @@
 using System;
-using Microsoft.Win32;
 using System.IO;
-using Tasks = System.Threading.Tasks;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.ServiceProcess;
